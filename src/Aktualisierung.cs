@@ -164,8 +164,8 @@ sealed class Aktualisierung
                 }
                 catch { }
             }
-            await using var quelleStrom = await antwort.Content.ReadAsStreamAsync();
-            await using (var datei = File.Create(ziel))
+            using var quelleStrom = await antwort.Content.ReadAsStreamAsync();
+            using (var datei = File.Create(ziel))
             {
                 using var sha = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
                 var puffer = new byte[64 * 1024];

@@ -108,6 +108,7 @@ internal sealed class Hauptfenster : Form
         update = new Aktualisierung(konto);
         // Prüft still im Hintergrund, wann immer der gewählte Takt abgelaufen ist.
         updateTakt.Tick += async (_, _) => await UpdateSuchen(false);
+        unsichtbarStart = imTray;
         if (!imTray) StartBildBeginnen();                // im Symbol bleibt es leise
         Load += async (_, _) => await Einrichten();
         Shown += async (_, _) => await NachStart();
@@ -227,6 +228,9 @@ internal sealed class Hauptfenster : Form
         c.Navigate(Adresse + "index.html");
         freigabe.Starten();
         fern.Starten();
+        onlineTakt.Interval = 60_000; onlineTakt.Start();
+        onlineTakt.Tick += async (_, _) => { await OnlinePruefen(); await CloudModul.Melden(); };
+        await OnlinePruefen(); await CloudModul.Melden();
     }
     async Task OnlinePruefen()
     {
@@ -492,7 +496,7 @@ internal sealed class Hauptfenster : Form
                     break;
                 case "ordnerWaehlen":
                     {
-                        using var dialog = new FolderBrowserDialog { SelectedPath = Sitzungsfenster.Empfangsordner(daten), UseDescriptionForTitle = true, Description = T("Ordner für empfangene Dateien", "Folder for received files") };
+                        using var dialog = new FolderBrowserDialog { SelectedPath = Sitzungsfenster.Empfangsordner(daten), Description = T("Ordner für empfangene Dateien", "Folder for received files") };
                         if (dialog.ShowDialog(this) == DialogResult.OK)
                             daten.Setzen("dateiOrdner", dialog.SelectedPath);
                         antwort = Zustand();
@@ -753,7 +757,7 @@ internal sealed class Hauptfenster : Form
 
     [DllImport("user32.dll")] static extern bool FlashWindow(IntPtr h, bool invert);
     [DllImport("user32.dll")] static extern bool ReleaseCapture();
-    [DllImport("user32.dll")] static extern IntPtr SendMessage(IntPtr h, int msg, IntPtr w, IntPtr l);
+    [DllImport("user32.dll")] static extern IntPtr SendMessage(IntPtr h, int msg, nint w, IntPtr l);
     protected override void OnHandleCreated(EventArgs e)
     {
         base.OnHandleCreated(e);

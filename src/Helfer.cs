@@ -77,7 +77,7 @@ internal static class Helfer
             v.Dispose();
             return Fehl("protokoll");
         }
-        var zufall = h.Value.Nutzdaten[..16];
+        var zufall = h.Value.Nutzdaten.AsSpan(0, 16).ToArray();
         var info = JsonNode.Parse(h.Value.Nutzdaten.AsSpan(16).ToArray())!.AsObject();
         var name = (string?)info["name"] ?? "?";
         var typ = (string?)info["typ"] ?? "windows";

@@ -80,7 +80,7 @@ internal sealed class Uebertragung
         {
             // Others may keep writing or deleting the file while it is sent, so groesse is a
             // snapshot and fertig can end above or below it.
-            await using var datei = new FileStream(pfad, FileMode.Open, FileAccess.Read,
+            using var datei = new FileStream(pfad, FileMode.Open, FileAccess.Read,
                                                    FileShare.Read | FileShare.Write | FileShare.Delete, Stueck, true);
             groesse = datei.Length;
             melden(Meldung(nr, name, groesse, 0, "raus", "laeuft", pfad, art));
@@ -111,7 +111,7 @@ internal sealed class Uebertragung
                 for (int w = 0; w < 50 && v.EiligWartet; w++) await Task.Delay(4);
                 var gelesen = await datei.ReadAsync(puffer.AsMemory(4, Stueck));
                 if (gelesen <= 0) break;
-                await v.Senden(Art.DateiTeil, gelesen == Stueck ? puffer : puffer[..(4 + gelesen)]);
+                await v.Senden(Art.DateiTeil, gelesen == Stueck ? puffer : puffer.AsSpan(0, 4 + gelesen).ToArray());
                 // Thrown into the catch below, which reports fehler and skips the abort message
                 // because the connection is closed.
                 if (!v.Offen) throw new IOException("Verbindung getrennt");

@@ -153,7 +153,7 @@ internal sealed class Verbindung : IDisposable
 
     /// <summary>Liest eine Nachricht; bei einem Fehler ist die Verbindung nicht mehr offen
     /// und das Ergebnis null.</summary>
-    public async Task<(Art, byte[])?> Lesen(CancellationToken ct = default)
+    public async Task<(Art Art, byte[] Nutzdaten)?> Lesen(CancellationToken ct = default)
     {
         try
         {
@@ -178,7 +178,7 @@ internal sealed class Verbindung : IDisposable
             // No lock guards zaehlerEin, so reads must not overlap. A wrong tag makes Decrypt
             // throw, and the catch then marks the connection closed.
             ein.Decrypt(Nonce(zaehlerEin++), roh.AsSpan(0, klar.Length), roh.AsSpan(klar.Length, 16), klar);
-            return ((Art)klar[0], klar[1..]);
+            return ((Art)klar[0], klar.AsSpan(1).ToArray());
         }
         catch { Offen = false; return null; }
     }
