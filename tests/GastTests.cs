@@ -134,15 +134,15 @@ public sealed class GastTests(Programm p)
         var quelle = Path.Combine(p.Ordner, "bericht " + Guid.NewGuid().ToString("N") + ".txt");
         File.WriteAllText(quelle, "Inhalt vom Helfer");
         helfer.Senden(quelle).Wait();
-        var angekommen = p.Ereignis("gast.html", "datei", ab);
-        angekommen = (string)angekommen!["zustand"]! == "fertig" ? angekommen : p.Ereignis("gast.html", "datei", p.Marke() - 1);
+        p.Warten(z => z.StartsWith("gast.html {\"e\":\"datei\"") && z.Contains("\"zustand\":\"fertig\""), ab);
         var ziel = Path.Combine(Uebertragung.Standardordner(), Path.GetFileName(quelle));
-        Programm.Bis(() => File.Exists(ziel) && File.ReadAllText(ziel) == "Inhalt vom Helfer");
-        p.Warten(z => z.StartsWith("chat.html {\"e\":\"nachricht\"") || z.StartsWith("chat.html GET chat.html 200"), ab);
+        Assert.Equal("Inhalt vom Helfer", File.ReadAllText(ziel));
+        p.Warten(z => z.StartsWith("chat.html GET chat.html 200"), ab);
+        Assert.Contains(Path.GetFileName(quelle), p.Fragen("chat.html", "bereit")!["verlauf"]!.ToJsonString());
 
         // Der Helfer holt die Datei zurück und sieht den Ordner.
         v.Senden(Art.DateiHolen, ziel).Wait();
-        while (!eingang.Any(m => (string?)m["zustand"] == "fertig"))
+        while (!eingang.Any(m => (string?)m["richtung"] == "rein" && (string?)m["zustand"] == "fertig"))
         {
             var n = Programm.Lesen(v, n => n.Art is Art.DateiAnfang or Art.DateiTeil or Art.DateiEnde);
             helfer.Verarbeiten(n.Art, n.Nutzdaten);

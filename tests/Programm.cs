@@ -47,6 +47,7 @@ public sealed class Programm : IDisposable
         fertig.Wait();
         Fenster = f!;
         Warten(z => z.StartsWith("index.html GET index.html 200"), 0);
+        Fragen("index.html", "bereit");   // wie die Seite beim Laden
     }
 
     /// <summary>Ein Gerät, das sich bei der Vermittlung anmeldet (die Verbindung bleibt offen).</summary>
@@ -110,12 +111,13 @@ public sealed class Programm : IDisposable
     public void Dialog(string? text, string knopf) => Task.Run(() =>
     {
         Form? d = null;
-        Bis(() => (d = Auf(() => Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Modal))) != null);
+        bool Passt(Control b) => b is Button && b.Visible && b.Text.Replace("&", "") == knopf;
+        Bis(() => (d = Auf(() => Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Modal && Alle(x).Any(Passt)))) != null);
         Auf(() =>
         {
             var alle = Alle(d!).ToList();
-            if (text != null) alle.OfType<TextBox>().Concat<Control>(alle.OfType<ComboBox>()).First(x => x.Visible && x.Enabled).Text = text;
-            alle.OfType<Button>().First(b => b.Visible && b.Text.Replace("&", "") == knopf).PerformClick();
+            if (text != null) alle.OfType<ComboBox>().First(x => x.Visible && x.DropDownStyle == ComboBoxStyle.DropDown).Text = text;
+            ((Button)alle.First(Passt)).PerformClick();
             return 0;
         });
     });
@@ -128,6 +130,10 @@ public sealed class Programm : IDisposable
     /// <summary>Ein Helfer verbindet sich im Heimnetz; die Anfrage wird auf der Seite angenommen.</summary>
     internal Helfer.Ergebnis Verbinden()
     {
+        // Eine übrig gebliebene Sitzung (nach einem fehlgeschlagenen Test) zuerst beenden.
+        var freigabe = Privat<Freigabe>(Fenster, "freigabe");
+        freigabe.Trennen();
+        Bis(() => freigabe.Sitzung == null);
         var ab = Marke();
         var pw = Passwort;
         var helfer = Helfer.Verbinden(IPAddress.Loopback, pw, "Helferin", "987654321");

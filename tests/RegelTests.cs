@@ -32,7 +32,9 @@ public sealed class RegelTests : IDisposable
         a.Senden(Art.Chat, "hin").Wait();
         Assert.Equal("hin", System.Text.Encoding.UTF8.GetString(b.Lesen().Result!.Value.Nutzdaten));
         b.Senden(Art.Pong, [1, 2, 3]).Wait();
-        Assert.Equal((Art.Pong, new byte[] { 1, 2, 3 }), a.Lesen().Result!.Value);
+        var pong = a.Lesen().Result!.Value;
+        Assert.Equal(Art.Pong, pong.Art);
+        Assert.Equal([1, 2, 3], pong.Nutzdaten);
         // Ein verändertes Byte: das Tag stimmt nicht mehr.
         var roh = client.GetStream();
         roh.Write([20, 0, 0, 0, .. new byte[20]], 0, 24);
