@@ -241,5 +241,11 @@ public sealed class GastTests(Programm p)
         strom.Write([33, 0, 0, 0, .. new byte[33]], 0, 37);
         Assert.Equal("getrennt", (string)p.Ereignis("index.html", "zustand", ab)!["art"]!);
         v.Dispose();
+
+        // Schweigt der Helfer 15 s, endet die Sitzung ebenso.
+        v = p.Verbinden().Verbindung!;
+        ab = p.Marke();
+        Assert.Equal("getrennt", (string)p.Ereignis("index.html", "zustand", ab, 25000)!["art"]!);
+        v.Dispose();
     }
 }

@@ -22,10 +22,9 @@ namespace Microsoft.Web.WebView2.Core
 
     public sealed class CoreWebView2Environment
     {
-        public string Benutzerdaten { get; private set; } = "";
         public static string GetAvailableBrowserVersionString() => "0.0-ersatz";
         public static Task<CoreWebView2Environment> CreateAsync(string? browserExecutableFolder = null, string? userDataFolder = null)
-            => Task.FromResult(new CoreWebView2Environment { Benutzerdaten = userDataFolder ?? "" });
+            => Task.FromResult(new CoreWebView2Environment());
         public CoreWebView2WebResourceResponse CreateWebResourceResponse(Stream? content, int statusCode, string reasonPhrase, string headers)
             => new() { Content = content, StatusCode = statusCode, ReasonPhrase = reasonPhrase, Headers = headers };
     }
@@ -70,10 +69,7 @@ namespace Microsoft.Web.WebView2.Core
         public bool Cancel { get; set; }
     }
 
-    public sealed class CoreWebView2NavigationCompletedEventArgs : EventArgs
-    {
-        public bool IsSuccess { get; internal set; }
-    }
+    public sealed class CoreWebView2NavigationCompletedEventArgs : EventArgs { }
 
     public sealed class CoreWebView2NewWindowRequestedEventArgs : EventArgs
     {
@@ -135,8 +131,7 @@ namespace Microsoft.Web.WebView2.Core
             NavigationStarting?.Invoke(this, start);
             if (start.Cancel) return;
             Seite = Path.GetFileName(new Uri(uri).AbsolutePath);
-            _ = Holen(uri, null).ContinueWith(t =>
-                besitzer.BeginInvoke(() => NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs { IsSuccess = t.Result.StartsWith(Seite + " GET " + Seite + " 200") })));
+            _ = Holen(uri, null).ContinueWith(_ => besitzer.BeginInvoke(() => NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs())));
         }
 
         public void PostWebMessageAsString(string text) => Drucken(Seite + " " + text);
