@@ -47,7 +47,8 @@ internal sealed class Freigabe
             {
                 while (true)
                 {
-                    var anfrage = await udp.ReceiveAsync();
+                    UdpReceiveResult anfrage;
+                    try { anfrage = await udp.ReceiveAsync(); } catch (SocketException) { continue; }
                     // Nur die Suche nach der eigenen Kennung wird beantwortet.
                     if (Aktiv && Encoding.UTF8.GetString(anfrage.Buffer) == "GLXR-SUCHE|" + Id)
                     {

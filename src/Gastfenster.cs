@@ -63,6 +63,8 @@ internal sealed class Gastfenster : WebFenster
             Senden("datei", m);
             Sicher(() => chat.Datei(m));
         };
+        s.Ton.MikroGeraet = (int?)daten.Werte["mikrofon"] ?? -1;
+        s.Ton.LautsprecherGeraet = (int?)daten.Werte["lautsprecher"] ?? -1;
         s.Ton.Pegel += pg => Senden("pegel", Math.Round((double)pg, 2));
         s.HelferTon += an =>
         {

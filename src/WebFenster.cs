@@ -35,7 +35,7 @@ internal abstract class WebFenster : Form
     protected virtual void DesignGeaendert(string d) { }
 
     /// <summary>Eine gemeinsame Umgebung, Benutzerdaten unter den lokalen Anwendungsdaten.</summary>
-    public static Task<CoreWebView2Environment> Umgebung() => umgebung ??= CoreWebView2Environment.CreateAsync(null,
+    public static Task<CoreWebView2Environment> Umgebung() => umgebung is { IsFaulted: false, IsCanceled: false } u ? u : umgebung = CoreWebView2Environment.CreateAsync(null,
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BriveTia Quick", "WebView2"));
 
     async Task Einrichten()

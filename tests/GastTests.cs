@@ -197,12 +197,14 @@ public sealed class GastTests(Programm p)
         var v = p.Verbinden().Verbindung!;
         var mikro = p.Fragen("gast.html", "mikro", new { an = true })!;
         Assert.False((bool)mikro["an"]!);
-        Assert.False(string.IsNullOrEmpty((string?)mikro["fehler"]));
+        Assert.Equal("BadDeviceId calling waveInOpen", (string?)mikro["fehler"]);
         Assert.False((bool)JsonNode.Parse(Programm.Lesen(v, n => n.Art == Art.TonStatus).Nutzdaten)!["mikro"]!);
         Programm.Schreiben(v, Art.TonStatus, new { an = true }).Wait();
         Assert.True((bool)p.Ereignis("gast.html", "helferTon", ab)!);
         v.Senden(Art.Ton, new byte[3200]).Wait();
-        Assert.NotNull(p.Fragen("index.html", "tonGeraete")!["fehler"]);
+        var geraete = p.Fragen("index.html", "tonGeraete")!;
+        Assert.Empty(geraete["mikrofone"]!.AsArray());
+        Assert.Empty(geraete["lautsprecher"]!.AsArray());
         p.Trennen(v);
     }
 
@@ -239,13 +241,13 @@ public sealed class GastTests(Programm p)
         ab = p.Marke();
         var strom = Programm.Privat<Stream>(v, "strom");
         strom.Write([33, 0, 0, 0, .. new byte[33]], 0, 37);
-        Assert.Equal("getrennt", (string)p.Ereignis("index.html", "zustand", ab)!["art"]!);
+        p.Getrennt(ab);
         v.Dispose();
 
         // Schweigt der Helfer 15 s, endet die Sitzung ebenso.
         v = p.Verbinden().Verbindung!;
         ab = p.Marke();
-        Assert.Equal("getrennt", (string)p.Ereignis("index.html", "zustand", ab, 25000)!["art"]!);
+        p.Getrennt(ab, 25000);
         v.Dispose();
     }
 }

@@ -132,9 +132,9 @@ public sealed class Programm : IDisposable
     {
         // Eine übrig gebliebene Sitzung (nach einem fehlgeschlagenen Test) zuerst beenden.
         var freigabe = Privat<Freigabe>(Fenster, "freigabe");
-        freigabe.Trennen();
-        Bis(() => freigabe.Sitzung == null);
         var ab = Marke();
+        if (freigabe.Sitzung != null) { freigabe.Trennen(); Ereignis("index.html", "passwort", ab); }
+        ab = Marke();
         var pw = Passwort;
         var helfer = Helfer.Verbinden(IPAddress.Loopback, pw, "Helferin", "987654321");
         Ereignis("index.html", "anfrage", ab);
@@ -164,8 +164,15 @@ public sealed class Programm : IDisposable
     {
         var ab = Marke();
         v.Senden(Art.Trennen, []).Wait();
-        Warten(z => z.Contains("\"art\":\"getrennt\""), ab);
+        Getrennt(ab);
         v.Dispose();
+    }
+
+    /// <summary>Wartet auf "getrennt" und das danach erneuerte Passwort.</summary>
+    public void Getrennt(int ab, int ms = 20000)
+    {
+        Warten(z => z.StartsWith("index.html {\"e\":\"zustand\"") && z.Contains("\"art\":\"getrennt\""), ab, ms);
+        Ereignis("index.html", "passwort", ab, ms);
     }
 
     /// <summary>Was der Win32-Ersatz auf die Standardfehlerausgabe schreibt, während a läuft.</summary>

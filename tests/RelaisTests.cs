@@ -62,10 +62,13 @@ public sealed class RelaisTests(Programm p)
         var a = p.Fragen("index.html", "cloudVerknuepfen", new { adresse, code = "ABCD1234" })!;
         Assert.True((bool)a["ok"]!);
         Assert.True((bool)a["zustand"]!["cloud"]!["verknuepft"]!);
-        p.Warten(z => z.StartsWith("index.html {\"e\":\"cloud\"") && z.Contains("\"lizenz\":\"aktiv\""), ab);
+        p.Warten(z => z.StartsWith("index.html {\"e\":\"cloud\"") && z.Contains("\"lizenz\":\"gesperrt\""), ab);
 
         using var http = new HttpClient();
         var ausweis = http.GetStringAsync(adresse + "/ausweis?rolle=verwalter&name=Admin").Result;
+        Assert.Equal("lizenz", (string)Anmelden(ausweis)["grund"]!);
+        cloud.Modus = "aktiv";
+        CloudModul.Melden().Wait();
         ab = p.Marke();
         Assert.Equal("ausweis", Anmelden("kein-ausweis")["grund"]?.ToString());
         var ok = Anmelden(ausweis, v => p.Trennen(v));

@@ -1,6 +1,7 @@
 // Ersatz für die LANVEDOR Cloud (Anmeldedienst): verknüpft ein Modul per Kopplungscode, beantwortet das
-// Lebenszeichen und stellt Ausweise aus, die sie danach für dieses Modul prüft. Nur was CloudModul aufruft;
-// GET /ausweis steht für die Benutzer der Cloud, die sich einen Ausweis holen. Nur auf 127.0.0.1.
+// Lebenszeichen (Lizenz "gesperrt", also unbezahlt, solange nicht ein Test selbst Modus setzt) und stellt
+// Ausweise aus, die sie danach für dieses Modul prüft. Nur was CloudModul aufruft; GET /ausweis steht für
+// die Benutzer der Cloud, die sich einen Ausweis holen. Nur auf 127.0.0.1.
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
@@ -33,6 +34,9 @@ public sealed class Cloud : IDisposable
     }
 
     public int Port { get; }
+
+    /// <summary>Lizenzmodus im Lebenszeichen; nur ein Test setzt ihn im selben Prozess anders.</summary>
+    public string Modus { get; set; } = "gesperrt";
 
     public void Starten()
     {
@@ -100,7 +104,7 @@ public sealed class Cloud : IDisposable
                     module.Remove(schluessel);
                     return Json(200, new { });
                 case ("POST", "/api/kern/melden"):
-                    return module.ContainsKey(schluessel) ? Json(200, new { lizenz = new { modus = "aktiv" } }) : Json(401, new { fehler = "modul" });
+                    return module.ContainsKey(schluessel) ? Json(200, new { lizenz = new { modus = Modus } }) : Json(401, new { fehler = "modul" });
                 case ("POST", "/api/kern/ausweis"):
                     if (!module.TryGetValue(schluessel, out var kennung)) return Json(401, new { fehler = "modul" });
                     if (!ausweise.TryGetValue((string?)inhalt?["ausweis"] ?? "", out var a) || a.Schluessel != schluessel)

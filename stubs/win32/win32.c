@@ -1,6 +1,6 @@
-/* Stand-in for the Win32 libraries (user32, dwmapi, kernel32, ole32) under Linux/Mono: only the
-   functions BriveTia declares, each answering as Windows does when nothing happens (0/false/NULL,
-   hooks refused, COM class not registered). The input functions print what they were asked to do
+/* Stand-in for the Win32 libraries (user32, dwmapi, kernel32, ole32, winmm) under Linux/Mono: only the
+   functions BriveTia declares or NAudio reaches, each answering as Windows does when nothing happens
+   (0/false/NULL, hooks refused, COM class not registered, no sound device). The input functions print what they were asked to do
    to standard error, so remote control can be seen. Mapped by dllmap in BriveTia.exe.config. */
 #include <stdint.h>
 #include <stdio.h>
@@ -54,3 +54,21 @@ int CoCreateInstance(const void *clsid, intptr_t outer, unsigned ctx, const void
     if (obj) *obj = 0;
     return (int)0x80040154; /* REGDB_E_CLASSNOTREG */
 }
+
+/* winmm: ein Rechner ohne Soundgeraet */
+#define MMSYSERR_BADDEVICEID 2
+#define MMSYSERR_INVALHANDLE 5
+unsigned waveInGetNumDevs(void) { return 0; }
+unsigned waveOutGetNumDevs(void) { return 0; }
+int waveInOpen(void **h, uintptr_t geraet, const void *format, uintptr_t rueckruf, uintptr_t instanz, unsigned flags)
+{
+    if (h) *h = NULL;
+    return MMSYSERR_BADDEVICEID;
+}
+int waveOutOpen(void **h, uintptr_t geraet, const void *format, uintptr_t rueckruf, uintptr_t instanz, unsigned flags)
+{
+    if (h) *h = NULL;
+    return MMSYSERR_BADDEVICEID;
+}
+int waveInReset(void *h) { return MMSYSERR_INVALHANDLE; }
+int waveInClose(void *h) { return MMSYSERR_INVALHANDLE; }
