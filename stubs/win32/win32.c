@@ -1,7 +1,8 @@
-/* Stand-in for the Win32 libraries (user32, dwmapi, kernel32, ole32, winmm) under Linux/Mono: only the
-   functions BriveTia declares or NAudio reaches, each answering as Windows does when nothing happens
-   (0/false/NULL, hooks refused, COM class not registered, no sound device). The input functions print what they were asked to do
-   to standard error, so remote control can be seen. Mapped by dllmap in BriveTia.exe.config. */
+/* Stand-in for the Win32 libraries (user32, dwmapi, kernel32, ole32, winmm) under Linux/Mono: only
+   the functions BriveTia declares or NAudio reaches, each answering as Windows does when nothing
+   happens (0/false/NULL, hooks refused, COM class not registered, no sound device). The input
+   functions print what they were asked to do to standard error, so remote control can be seen.
+   Mapped by dllmap in BriveTia.exe.config (copied as NAudio.WinMM.dll.config for winmm). */
 #include <stdint.h>
 #include <stdio.h>
 
