@@ -20,7 +20,7 @@ namespace BriveTia {
         static readonly HttpClient http = new() { Timeout = TimeSpan.FromSeconds(20) };
         /// <summary>
         /// Key is the pass text; value is the UTC time after which the entry may be purged, set at
-        /// acceptance to the pass expiry plus one minute.
+        /// acceptance to the pass expiry plus one minute (DateTime.MaxValue while the cloud checks it).
         /// </summary>
         static readonly Dictionary<string, DateTime> benutzt = new(); // Ausweise nur einmal gültig (gegen Wiederholung im Zeitfenster)
         public static event Action? Geaendert;
@@ -169,39 +169,46 @@ namespace BriveTia {
                 // still within their window.
                 foreach (var k in benutzt.Where(x => x.Value < DateTime.UtcNow).Select(x => x.Key).ToList()) benutzt.Remove(k);
                 if (benutzt.ContainsKey(ausweis)) return (false, "", "ausweis");
+                // Held while the cloud checks it, so a second submission of the same pass meanwhile
+                // is refused; a refusal below frees it again.
+                benutzt[ausweis] = DateTime.MaxValue;
             }
-            JsonObject? ausweisInhalt;
+            var angenommen = false;
             try {
-                using var r = await http.SendAsync(Anfrage(HttpMethod.Post, "/api/kern/ausweis", new { ausweis }));
-                if (r.StatusCode == HttpStatusCode.Unauthorized) {
-                    // 401 mit Hinweis auf das Modul: die Verknüpfung ist ungültig und entfällt.
-                    var detail = await r.Content.ReadAsStringAsync();
-                    // A 401 naming "modul" means the link itself is invalid. Any other 401 only
-                    // rejects this pass.
-                    if (detail.Contains("\"modul\"")) { Loeschen(); return (false, "", "cloud"); }
-                    return (false, "", "ausweis");
-                }
-                if (!r.IsSuccessStatusCode) return (false, "", "cloudFehler");
-                ausweisInhalt = JsonNode.Parse(await r.Content.ReadAsStringAsync())!["ausweis"] as JsonObject;
-                if (ausweisInhalt == null) return (false, "", "ausweis");
-            } catch { return (false, "", "cloudFehler"); }
-            // A missing "exp" becomes 0, which always fails the expiry check below.
-            var exp = (long?)ausweisInhalt["exp"] ?? 0;
-            if ((string?)ausweisInhalt["modul"] != Kennung) return (false, "", "ausweis");   // anderes Gerät
-            // The instance is compared only if one was stored when linking.
-            if (Instanz != "" && (string?)ausweisInhalt["instanz"] != Instanz) return (false, "", "ausweis");
-            if (exp < DateTimeOffset.UtcNow.ToUnixTimeSeconds()) return (false, "", "ausweis");
-            if ((string?)ausweisInhalt["rolle"] != "verwalter") return (false, "", "rolle");
-            // The licence state comes from the last successful heartbeat.
-            if (LizenzModus == "gesperrt") return (false, "", "lizenz");
-            // The pass is recorded only after all checks pass, and kept until exp plus 60 s, so it
-            // cannot be accepted twice while still valid.
-            lock (benutzt) benutzt[ausweis] = DateTimeOffset.FromUnixTimeSeconds(exp).UtcDateTime.AddMinutes(1);
-            // Order: "name", then "benutzer", then a fixed label.
-            var von = ((string?)ausweisInhalt["name"] is { Length: > 0 } n ? n : (string?)ausweisInhalt["benutzer"] ?? "LANVEDOR Cloud").Trim();
-            Start.Sitzungslog("LANVEDOR Cloud: Ausweis von " + von + " angenommen");
-            // The log keeps the full name; the caller gets at most 40 characters.
-            return (true, von.Length > 40 ? von[..40] : von, "");
+                JsonObject? ausweisInhalt;
+                try {
+                    using var r = await http.SendAsync(Anfrage(HttpMethod.Post, "/api/kern/ausweis", new { ausweis }));
+                    if (r.StatusCode == HttpStatusCode.Unauthorized) {
+                        // 401 mit Hinweis auf das Modul: die Verknüpfung ist ungültig und entfällt.
+                        var detail = await r.Content.ReadAsStringAsync();
+                        // A 401 naming "modul" means the link itself is invalid. Any other 401 only
+                        // rejects this pass.
+                        if (detail.Contains("\"modul\"")) { Loeschen(); return (false, "", "cloud"); }
+                        return (false, "", "ausweis");
+                    }
+                    if (!r.IsSuccessStatusCode) return (false, "", "cloudFehler");
+                    ausweisInhalt = JsonNode.Parse(await r.Content.ReadAsStringAsync())!["ausweis"] as JsonObject;
+                    if (ausweisInhalt == null) return (false, "", "ausweis");
+                } catch { return (false, "", "cloudFehler"); }
+                // A missing "exp" becomes 0, which always fails the expiry check below.
+                var exp = (long?)ausweisInhalt["exp"] ?? 0;
+                if ((string?)ausweisInhalt["modul"] != Kennung) return (false, "", "ausweis");   // anderes Gerät
+                // The instance is compared only if one was stored when linking.
+                if (Instanz != "" && (string?)ausweisInhalt["instanz"] != Instanz) return (false, "", "ausweis");
+                if (exp < DateTimeOffset.UtcNow.ToUnixTimeSeconds()) return (false, "", "ausweis");
+                if ((string?)ausweisInhalt["rolle"] != "verwalter") return (false, "", "rolle");
+                // The licence state comes from the last successful heartbeat.
+                if (LizenzModus == "gesperrt") return (false, "", "lizenz");
+                // Once all checks pass, the pass is kept until exp plus 60 s, so it cannot be accepted
+                // twice while still valid.
+                lock (benutzt) benutzt[ausweis] = DateTimeOffset.FromUnixTimeSeconds(exp).UtcDateTime.AddMinutes(1);
+                angenommen = true;
+                // Order: "name", then "benutzer", then a fixed label.
+                var von = ((string?)ausweisInhalt["name"] is { Length: > 0 } n ? n : (string?)ausweisInhalt["benutzer"] ?? "LANVEDOR Cloud").Trim();
+                Start.Sitzungslog("LANVEDOR Cloud: Ausweis von " + von + " angenommen");
+                // The log keeps the full name; the caller gets at most 40 characters.
+                return (true, von.Length > 40 ? von[..40] : von, "");
+            } finally { if (!angenommen) lock (benutzt) benutzt.Remove(ausweis); }
         }
 
         // Das Geheimnis liegt an Windows gebunden, nicht im Klartext in der Datei.

@@ -98,8 +98,13 @@ sealed class Daten {
         return ((BitConverter.ToUInt64(k, 0) % 900000000) + 100000000).ToString();  // 9 Ziffern, zwischen 100 Mio. und 999 Mio.
     }
 
-    /// <summary>Geheimnis des Geräts, aus der Rechnerkennung abgeleitet.</summary>
-    public static string Geraetegeheimnis() => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes("BriveTia-Geheimnis|" + Rechnerkennung())));
+    /// <summary>Geheimnis des Geräts: einmal zufällig erzeugt und in den Einstellungen gehalten.</summary>
+    public string Geraetegeheimnis() {
+        lock (sperre) {
+            if ((string?)Werte["geheimnis"] is not { Length: > 0 } g) { Werte["geheimnis"] = g = Convert.ToHexString(RandomNumberGenerator.GetBytes(32)); Speichern(); }
+            return g;
+        }
+    }
 
     /// <summary>Westentaschenformat: dreimal drei Ziffern zum Vorlesen.</summary>
     public static string Formatiert(string id) => id.Length == 9 ? $"{id[..3]} {id.Substring(3, 3)} {id[6..]}" : id;

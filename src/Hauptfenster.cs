@@ -96,7 +96,7 @@ internal sealed class Hauptfenster : Form
         freigabe = new Freigabe(lanvedorId, SitzungspasswortLesen(),
             (n, a) => FragenAsync(n, a), (a, t) => Melden(a, t));
         freigabe.Aktiv = daten.Schalter("erlauben");
-        fern = new Fernzugang(daten.Text("vermittlung", "relay.vendor.example:47820"), lanvedorId, Daten.Geraetegeheimnis(), freigabe.UeberServer) { Aktiv = freigabe.Aktiv };
+        fern = new Fernzugang(daten.Text("vermittlung", "relay.vendor.example:47820"), lanvedorId, daten.Geraetegeheimnis(), freigabe.UeberServer) { Aktiv = freigabe.Aktiv };
         fern.Geaendert += FernGeaendert;
         // Jede Sitzung hat ihr eigenes Fenster.
         freigabe.Begonnen += s => BeginInvoke(() => GastfensterOeffnen(s));

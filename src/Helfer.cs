@@ -78,7 +78,9 @@ internal static class Helfer
             return Fehl("protokoll");
         }
         var zufall = h.Value.Nutzdaten.AsSpan(0, 16).ToArray();
-        var info = JsonNode.Parse(h.Value.Nutzdaten.AsSpan(16).ToArray())!.AsObject();
+        JsonObject info;
+        try { info = JsonNode.Parse(h.Value.Nutzdaten.AsSpan(16).ToArray())!.AsObject(); }
+        catch { v.Dispose(); return Fehl("protokoll"); }
         var name = (string?)info["name"] ?? "?";
         var typ = (string?)info["typ"] ?? "windows";
         var id = (string?)info["id"] ?? "";
@@ -122,8 +124,11 @@ internal static class Helfer
             v.Dispose();
             return Fehl("keineAntwort", name, typ, id);
         }
-        var a = JsonNode.Parse(ant.Value.Nutzdaten)!.AsObject();
-        if (a["ok"]?.GetValue<bool>() != true)
+        JsonObject a;
+        bool ok;
+        try { a = JsonNode.Parse(ant.Value.Nutzdaten)!.AsObject(); ok = a["ok"]?.GetValue<bool>() == true; }
+        catch { v.Dispose(); return Fehl("protokoll", name, typ, id); }
+        if (!ok)
         {
             v.Dispose();
             return Fehl((string?)a["grund"] ?? "nein", name, typ, id);

@@ -186,7 +186,8 @@ internal sealed class Uebertragung
                         // Parts for unknown, finished or cancelled numbers are ignored.
                         if (e is null) break;
                         // The write runs outside the lock. Only the dictionary is guarded.
-                        e.Strom.Write(inh, 4, inh.Length - 4);     // direkt aus dem Vollpuffer, keine Kopie
+                        try { e.Strom.Write(inh, 4, inh.Length - 4); }    // direkt aus dem Vollpuffer, keine Kopie
+                        catch (Exception x) { lock (eingaenge) eingaenge.Remove(nr); Schliessen(e, loeschen: true); var m = Meldung(nr, e.Name, e.Groesse, e.Fertig, "rein", "fehler"); m["fehler"] = x.Message; melden(m); break; }
                         e.Fertig += inh.Length - 4;
                         if ((DateTime.UtcNow - e.Gemeldet).TotalMilliseconds > 250)
                         { e.Gemeldet = DateTime.UtcNow; melden(Meldung(nr, e.Name, e.Groesse, e.Fertig, "rein", "laeuft", e.Pfad)); }
@@ -200,7 +201,10 @@ internal sealed class Uebertragung
                         // nothing.
                         lock (eingaenge) eingaenge.Remove(nr, out e);
                         if (e is null) break;
-                        Schliessen(e, false);
+                        // The last flush can fail (a full disk): the cut-off file is then deleted and
+                        // reported as fehler, not fertig.
+                        try { e.Strom.Dispose(); }
+                        catch (Exception x) { Schliessen(e, loeschen: true); var m = Meldung(nr, e.Name, e.Groesse, e.Fertig, "rein", "fehler"); m["fehler"] = x.Message; melden(m); break; }
                         melden(Meldung(nr, e.Name, e.Groesse, e.Fertig, "rein", "fertig", e.Pfad, e.Art));
                         break;
                     }

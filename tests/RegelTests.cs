@@ -115,10 +115,13 @@ public sealed class RegelTests : IDisposable
     }
 
     [Fact]
-    public void Kaputte_Einstellungen_werden_durch_Vorgaben_ersetzt()
+    public void Kaputte_Einstellungen_werden_durch_Vorgaben_ersetzt_das_Geraetegeheimnis_bleibt()
     {
         File.WriteAllText(Path.Combine(ordner, "einstellungen.json"), "{kaputt");
         var d = new Daten(ordner);
+        var geheimnis = d.Geraetegeheimnis();
+        Assert.Equal(geheimnis, new Daten(ordner).Geraetegeheimnis());
+        Assert.NotEqual(geheimnis, new Daten(Path.Combine(ordner, "anderer")).Geraetegeheimnis());
         Assert.Equal("lanvedor", d.Text("design", ""));
         Assert.True(d.Schalter("erlauben"));
         Assert.Equal("mittel", (string?)JsonNode.Parse(File.ReadAllText(Path.Combine(ordner, "einstellungen.json")))!["qualitaet"]);

@@ -69,6 +69,9 @@ public sealed class RelaisTests(Programm p)
         Assert.Equal("lizenz", (string)Anmelden(ausweis)["grund"]!);
         cloud.Modus = "aktiv";
         CloudModul.Melden().Wait();
+        // Zweimal gleichzeitig derselbe Ausweis: nur einer gilt.
+        var zwei = http.GetStringAsync(adresse + "/ausweis?rolle=verwalter&name=Zwei").Result;
+        Assert.Single(Task.WhenAll(CloudModul.AusweisPruefen(zwei), CloudModul.AusweisPruefen(zwei)).Result, x => x.ok);
         ab = p.Marke();
         Assert.Equal("ausweis", Anmelden("kein-ausweis")["grund"]?.ToString());
         var ok = Anmelden(ausweis, v => p.Trennen(v));
