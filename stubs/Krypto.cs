@@ -1,5 +1,5 @@
 // Stand-in for the .NET 8 cryptography that net48 and Mono lack (AesGcm, ECDiffieHellman with
-// SubjectPublicKeyInfo, HKDF, RSA.ImportFromPem); built on BouncyCastle, only what netz.2.cs and
+// SubjectPublicKeyInfo, HKDF, RSA.ImportFromPem); built on BouncyCastle, only what Verbindung.cs and
 // Lizenz.cs call.
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.X509;
