@@ -237,11 +237,11 @@ sealed class Aktualisierung
         var hakenVersion = SetupVersion(pfad);
         // With 0.3.6 here, setups 0.3.6 and 0.2.9 are refused and 0.3.7 is started. A setup whose
         // version can't be read is started as well.
-        if (hakenVersion != "" && !Neuer(hakenVersion, "0.3.6")
-            && hakenVersion.Split('.')[0] == "0.3.6".Split('.')[0])
+        if (hakenVersion != "" && !Neuer(hakenVersion, Hauptfenster.Version)
+            && hakenVersion.Split('.')[0] == Hauptfenster.Version.Split('.')[0])
         {
             // Nur bei gleicher Hauptversion.
-            return (false, $"Auf dem Server liegt noch das Setup von Version {hakenVersion}. Es ist nicht neuer als diese Version {"0.3.6"}, deshalb wird nichts installiert. Bitte das neue Setup hochladen.");
+            return (false, $"Auf dem Server liegt noch das Setup von Version {hakenVersion}. Es ist nicht neuer als diese Version {Hauptfenster.Version}, deshalb wird nichts installiert. Bitte das neue Setup hochladen.");
         }
         try
         {

@@ -33,7 +33,7 @@ namespace BriveTia {
             eigeneLizenz = lizenzOk;
             // The client is static and shared, so the header is added only once even if Einrichten
             // runs again.
-            if (!http.DefaultRequestHeaders.Contains("User-Agent")) http.DefaultRequestHeaders.Add("User-Agent", "BriveTia Quick 0.3.6");
+            if (!http.DefaultRequestHeaders.Contains("User-Agent")) http.DefaultRequestHeaders.Add("User-Agent", "BriveTia Quick " + Hauptfenster.Version);
         }
         public static string Basis => daten?.Text("cloudBasis", "") ?? "";
         public static string Instanz => daten?.Text("cloudInstanz", "") ?? "";
@@ -60,8 +60,8 @@ namespace BriveTia {
             // Pairing sends the full registration with code and identifier; the heartbeat sends
             // only the changing fields. eigeneLizenz is evaluated on every call.
             return mitCode
-                ? new { code, kennung = Kennung, art = "extern", name, version = "0.3.6", url = ProgrammUrl(), oeffnen = "lanvedor-cloud-anmelden", logo, symbol = "bildschirm", eigene_lizenz_gueltig = eigeneLizenz(), menue = true, sperrmodus = new[] { "steuern" }, hilfe = "https://vendor.example/" }
-                : new { version = "0.3.6", name, logo, url = ProgrammUrl(), eigene_lizenz_gueltig = eigeneLizenz(), symbol = "bildschirm", sperrmodus = new[] { "steuern" } };
+                ? new { code, kennung = Kennung, art = "extern", name, version = Hauptfenster.Version, url = ProgrammUrl(), oeffnen = "lanvedor-cloud-anmelden", logo, symbol = "bildschirm", eigene_lizenz_gueltig = eigeneLizenz(), menue = true, sperrmodus = new[] { "steuern" }, hilfe = "https://vendor.example/" }
+                : new { version = Hauptfenster.Version, name, logo, url = ProgrammUrl(), eigene_lizenz_gueltig = eigeneLizenz(), symbol = "bildschirm", sperrmodus = new[] { "steuern" } };
         }
 
         static string Logo() {

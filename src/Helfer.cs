@@ -43,7 +43,7 @@ internal static class Helfer
         try
         {
             using var zeit = new CancellationTokenSource(TimeSpan.FromSeconds(6));
-            await tcp.ConnectAsync(adresse, 47810, zeit.Token);
+            await tcp.ConnectAsync(adresse, Netz.TcpPort, zeit.Token);
         }
         catch
         {

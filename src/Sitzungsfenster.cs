@@ -459,7 +459,7 @@ sealed class Sitzungsfenster : WebFenster
             case "bereit":
                 return new
                 {
-                    design = design(), sprache = daten.Text("sprache", "de"), version = "0.3.6",
+                    design = design(), sprache = daten.Text("sprache", "de"), version = Hauptfenster.Version,
                     name = info.Name, id = info.Id, rechner = info.Name,
                     benutzer = info.Benutzer,
                     typ = info.Typ,
