@@ -234,14 +234,14 @@ sealed class Aktualisierung
         }
 
         // Ein Setup, das nicht neuer ist als diese Version, wird nicht gestartet.
-        var hakenVersion = SetupVersion(pfad);
+        var setupVersion = SetupVersion(pfad);
         // With 0.3.6 here, setups 0.3.6 and 0.2.9 are refused and 0.3.7 is started. A setup whose
         // version can't be read is started as well.
-        if (hakenVersion != "" && !Neuer(hakenVersion, Hauptfenster.Version)
-            && hakenVersion.Split('.')[0] == Hauptfenster.Version.Split('.')[0])
+        if (setupVersion != "" && !Neuer(setupVersion, Hauptfenster.Version)
+            && setupVersion.Split('.')[0] == Hauptfenster.Version.Split('.')[0])
         {
             // Nur bei gleicher Hauptversion.
-            return (false, $"Auf dem Server liegt noch das Setup von Version {hakenVersion}. Es ist nicht neuer als diese Version {Hauptfenster.Version}, deshalb wird nichts installiert. Bitte das neue Setup hochladen.");
+            return (false, $"Auf dem Server liegt noch das Setup von Version {setupVersion}. Es ist nicht neuer als diese Version {Hauptfenster.Version}, deshalb wird nichts installiert. Bitte das neue Setup hochladen.");
         }
         try
         {
@@ -275,14 +275,14 @@ sealed class Aktualisierung
             { p?.WaitForExit(); }
             // After the started process exits, processes named like the setup file are polled once
             // a second. This lasts at most 60 minutes, then the service is set up.
-            string a = Path.GetFileNameWithoutExtension(setup);
+            string setupName = Path.GetFileNameWithoutExtension(setup);
             {
                 var frist = DateTime.UtcNow.AddMinutes(60);
                 while (DateTime.UtcNow < frist)
                 {
-                    var laeuft = Process.GetProcessesByName(a);
-                    bool lebt = laeuft.Length > 0;
-                    foreach (var p in laeuft) { p.Dispose(); }
+                    var prozesse = Process.GetProcessesByName(setupName);
+                    bool lebt = prozesse.Length > 0;
+                    foreach (var p in prozesse) { p.Dispose(); }
                     if (!lebt) { break; }
                     Thread.Sleep(1000);
                 }

@@ -71,11 +71,11 @@ static class Autostart
                     // Der eigene Eintrag bleibt.
                     if (stamm == Registry.CurrentUser && name == "BriveTia Quick") { continue; }
                     // Jeder andere Eintrag mit dem eigenen Programmnamen gilt als doppelt.
-                    var stage = k.GetValue(name) as string;
+                    var wert = k.GetValue(name) as string;
                     // A case-insensitive substring match, so any value containing the exe name
                     // anywhere is deleted.
-                    if (stage != null
-                        && stage.Contains(Exe, StringComparison.OrdinalIgnoreCase))
+                    if (wert != null
+                        && wert.Contains(Exe, StringComparison.OrdinalIgnoreCase))
                     {
                         try
                         {
@@ -105,10 +105,10 @@ static class Autostart
                 var stamm = Path.GetFileNameWithoutExtension(lnk);
                 // "LANVEDOR" and "Remote" must both appear. "Client" must appear exactly when it
                 // is in the own exe name, which keeps client and non-client shortcuts apart.
-                bool etwasRc = stamm.Contains("LANVEDOR", StringComparison.OrdinalIgnoreCase)
+                bool eigeneVerknuepfung = stamm.Contains("LANVEDOR", StringComparison.OrdinalIgnoreCase)
                     && stamm.Contains("Remote", StringComparison.OrdinalIgnoreCase)
                     && stamm.Contains("Client", StringComparison.OrdinalIgnoreCase) == Exe.Contains("Client", StringComparison.OrdinalIgnoreCase);
-                if (etwasRc)
+                if (eigeneVerknuepfung)
                 {
                     try { File.Delete(lnk); Start.Sitzungslog("Autostart: doppelte Verknüpfung " + stamm + " entfernt"); }
                     catch { stockt = true; }

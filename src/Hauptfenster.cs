@@ -296,15 +296,15 @@ internal sealed class Hauptfenster : Form
             catch { e.Response = web.CoreWebView2.Environment.CreateWebResourceResponse(null, 404, "Not Found", ""); }
             return;
         }
-        var bildanwendung = typeof(Hauptfenster).Assembly;
+        var programm = typeof(Hauptfenster).Assembly;
         // Only an embedded resource whose name, with backslashes as slashes, equals "ui/" plus the
         // path is served. Everything else gets a 404.
-        var ressource = bildanwendung.GetManifestResourceNames().FirstOrDefault(n => n.Replace('\\', '/') == "ui/" + pfad);
+        var ressource = programm.GetManifestResourceNames().FirstOrDefault(n => n.Replace('\\', '/') == "ui/" + pfad);
         if (ressource is null) { e.Response = web.CoreWebView2.Environment.CreateWebResourceResponse(null, 404, "Not Found", ""); return; }
         var art = Path.GetExtension(pfad).ToLowerInvariant() switch
         { ".html" => "text/html; charset=utf-8", ".js" => "text/javascript; charset=utf-8", ".css" => "text/css; charset=utf-8", ".svg" => "image/svg+xml", ".png" => "image/png", _ => "application/octet-stream" };
         e.Response = web.CoreWebView2.Environment.CreateWebResourceResponse(
-            bildanwendung.GetManifestResourceStream(ressource)!, 200, "OK",
+            programm.GetManifestResourceStream(ressource)!, 200, "OK",
             "Content-Type: " + art + "\nCache-Control: no-store");
     }
     void Senden(string ereignis, object? d)
@@ -761,7 +761,7 @@ internal sealed class Hauptfenster : Form
     protected override void OnHandleCreated(EventArgs e)
     {
         base.OnHandleCreated(e);
-        int dunkel = 2; DwmSetWindowAttribute(Handle, 33, ref dunkel, sizeof(int));            // DWMWA_WINDOW_CORNER_PREFERENCE: rund
+        int ecken = 2; DwmSetWindowAttribute(Handle, 33, ref ecken, sizeof(int));              // DWMWA_WINDOW_CORNER_PREFERENCE: rund
         // Den Rahmen oben um einen Pixel in den Client-Bereich ausdehnen.
         var glas = new Raender { l = 0, r = 0, o = 1, u = 0 };
         // A non-zero margin keeps the DWM frame, and with it the window shadow, even though

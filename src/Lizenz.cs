@@ -367,11 +367,11 @@ public sealed class Lizenz
     {
         d["serverVersion"] = (string?)a["version"] ?? "";
         d["versionHinweis"] = (string?)a["versionHinweis"] ?? "";
-        string? henDe = null;
+        string? hinweisEn = null;
         // The first non-null of several field names wins. A non-string value makes the cast throw,
         // and the catch then leaves the notice empty.
-        try { henDe = (string?)a["versionHinweis_en"] ?? (string?)a["versionHinweisEn"] ?? (string?)a["hinweis_en"] ?? (string?)(a["versionHinweise"] as JsonObject)?["en"]; } catch { }
-        d["versionHinweisEn"] = henDe ?? "";
+        try { hinweisEn = (string?)a["versionHinweis_en"] ?? (string?)a["versionHinweisEn"] ?? (string?)a["hinweis_en"] ?? (string?)(a["versionHinweise"] as JsonObject)?["en"]; } catch { }
+        d["versionHinweisEn"] = hinweisEn ?? "";
         d["downloadUrl"] = (string?)a["downloadUrl"] ?? "";
         // Version payload and signature are replaced only as a pair. A reply lacking either keeps
         // the earlier matching pair.

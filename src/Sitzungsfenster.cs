@@ -185,11 +185,11 @@ sealed class Sitzungsfenster : WebFenster
     /// <summary>Liest die Nachrichten der Gegenstelle, bis die Verbindung endet.</summary>
     async Task Empfangen()
     {
-        while (v.Offen && await v.Lesen() is { } aa)
+        while (v.Offen && await v.Lesen() is { } nachricht)
         {
             // Any message, of any kind, counts as a sign of life for the 15 s check.
             Interlocked.Exchange(ref letzteDatenTicks, DateTime.UtcNow.Ticks);
-            var (art, d) = aa;
+            var (art, d) = nachricht;
             switch (art)
             {
                 case Art.Bild:

@@ -162,18 +162,18 @@ internal sealed class Uebertragung
                         int nr = (int)j["nr"]!;
                         long groesse = (long?)j["groesse"] ?? 0;
                         var name = Bereinigen((string?)j["name"] ?? "datei");
-                        var arteigen = (string?)j["art"];
+                        var dateiArt = (string?)j["art"];
                         // The folder depends on the kind sent by the peer, which may be missing.
-                        var ordner = zielOrdner(arteigen!);
+                        var ordner = zielOrdner(dateiArt!);
                         Directory.CreateDirectory(ordner);
                         var pfad = Frei(Path.Combine(ordner, name));
                         // CreateNew throws if the name was taken after Frei checked it. The catch
                         // at the end then reports the error.
                         var e = new Eingang { Strom = new FileStream(pfad, FileMode.CreateNew, FileAccess.Write,
                                                                      FileShare.Read, Stueck), Pfad = pfad,
-                                              Name = Path.GetFileName(pfad), Groesse = groesse, Art = arteigen };
+                                              Name = Path.GetFileName(pfad), Groesse = groesse, Art = dateiArt };
                         lock (eingaenge) eingaenge[nr] = e;
-                        melden(Meldung(nr, e.Name, groesse, 0, "rein", "laeuft", pfad, arteigen));
+                        melden(Meldung(nr, e.Name, groesse, 0, "rein", "laeuft", pfad, dateiArt));
                         break;
                     }
                 case Art.DateiTeil:

@@ -92,15 +92,15 @@ internal sealed class VideoKodierer : IDisposable
     uint breiteU = (uint)Breite, hoeheU = (uint)Hoehe, fpsU = (uint)Fps;
     // Width in the high 32 bits and height in the low, e.g. (1920<<32)|1080; the frame rate is
     // Fps/1 and the pixel aspect ratio 1:1.
-    ulong bg = ((ulong)breiteU << 32) | hoeheU, fg = ((ulong)fpsU << 32) | 1, seitenverhaeltnis = ((ulong)1 << 32) | 1;
+    ulong groesse = ((ulong)breiteU << 32) | hoeheU, bildrate = ((ulong)fpsU << 32) | 1, seitenverhaeltnis = ((ulong)1 << 32) | 1;
     // Ausgabetyp: H.264 Baseline
     using (var t = MediaFactory.MFCreateMediaType())
     {
       t.Set(MediaTypeAttributeKeys.MajorType, MediaTypeGuids.Video);
       t.Set(MediaTypeAttributeKeys.Subtype, VideoFormatGuids.H264);
       t.Set(MediaTypeAttributeKeys.AvgBitrate, (uint)bitrate);
-      t.Set(MediaTypeAttributeKeys.FrameSize, bg);
-      t.Set(MediaTypeAttributeKeys.FrameRate, fg);
+      t.Set(MediaTypeAttributeKeys.FrameSize, groesse);
+      t.Set(MediaTypeAttributeKeys.FrameRate, bildrate);
       t.Set(MediaTypeAttributeKeys.PixelAspectRatio, seitenverhaeltnis);
       t.Set(MediaTypeAttributeKeys.InterlaceMode, (uint)2);   // MFVideoInterlace_Progressive
       t.Set(MediaTypeAttributeKeys.Mpeg2Profile, 66u);        // Baseline
@@ -112,8 +112,8 @@ internal sealed class VideoKodierer : IDisposable
     {
       t.Set(MediaTypeAttributeKeys.MajorType, MediaTypeGuids.Video);
       t.Set(MediaTypeAttributeKeys.Subtype, VideoFormatGuids.NV12);
-      t.Set(MediaTypeAttributeKeys.FrameSize, bg);
-      t.Set(MediaTypeAttributeKeys.FrameRate, fg);
+      t.Set(MediaTypeAttributeKeys.FrameSize, groesse);
+      t.Set(MediaTypeAttributeKeys.FrameRate, bildrate);
       t.Set(MediaTypeAttributeKeys.PixelAspectRatio, seitenverhaeltnis);
       t.Set(MediaTypeAttributeKeys.InterlaceMode, (uint)2);
       t.Set(YuvMatrix, (uint)1);
@@ -280,11 +280,11 @@ internal sealed class VideoKodierer : IDisposable
           int x = 0;
           for (; x + 1 < breite; x += 2)
           {
-            int a = r[2], g = r[1], c = *r, d = r[6], e = r[5], f = r[4];
+            int rot1 = r[2], gruen1 = r[1], blau1 = *r, rot2 = r[6], gruen2 = r[5], blau2 = r[4];
             // Integer BT.709 luma scaled by 256. White (255,255,255) gives (220*255+128)>>8 = 219,
             // plus 16 = 235; black gives 16.
-            ry[x] = (byte)(((47 * a + 157 * g + 16 * c + 128) >> 8) + 16);
-            ry[x + 1] = (byte)(((47 * d + 157 * e + 16 * f + 128) >> 8) + 16);
+            ry[x] = (byte)(((47 * rot1 + 157 * gruen1 + 16 * blau1 + 128) >> 8) + 16);
+            ry[x + 1] = (byte)(((47 * rot2 + 157 * gruen2 + 16 * blau2 + 128) >> 8) + 16);
             r += 8;
           }
           if (x < breite)
