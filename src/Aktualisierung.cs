@@ -63,7 +63,7 @@ sealed class Aktualisierung
         JsonObject o;
         try { o = JsonNode.Parse(angabe) as JsonObject ?? throw new InvalidOperationException(); }
         catch { return (false, "Die Angabe zur neuen Version ist unlesbar.", "", "", ""); }
-        var produkt = (string)o["produkt"]!;
+        var produkt = (string?)o["produkt"];
         // A missing or empty product name is accepted. Only a different, non-empty name is
         // refused.
         if (produkt != null && produkt.Length > 0 && produkt != "brivetia-quick")
@@ -73,18 +73,18 @@ sealed class Aktualisierung
 
         // Lowercased so it compares directly with the lowercase hex computed in Holen and Starten.
         // It must be exactly 64 hex digits.
-        var sha = ((string)o["sha256"]! ?? "").ToLowerInvariant();
+        var sha = ((string?)o["sha256"] ?? "").ToLowerInvariant();
         if (!Regex.IsMatch(sha, "^[0-9a-f]{64}$"))
         {
             return (false, "In der Angabe fehlt eine brauchbare Prüfsumme.", "", "", "");
         }
-        var url = (string)o["downloadUrl"]! ?? "";
+        var url = (string?)o["downloadUrl"] ?? "";
         if (!Uri.TryCreate(url, UriKind.Absolute, out var quelle) || !EigeneAdresse(quelle))
         {
             return (false, "Die Adresse der neuen Version zeigt nicht auf updates-server.example.", "", "", "");
         }
         // The version may be empty. Holen then names the file with "neu".
-        return (true, "", (string)o["version"]! ?? "", sha, quelle.ToString());
+        return (true, "", (string?)o["version"] ?? "", sha, quelle.ToString());
     }
 
     /// Liest die Version aus den Dateiangaben des Setups (die ersten drei Stellen).
@@ -114,9 +114,9 @@ sealed class Aktualisierung
         // Any failure, or a "paket" address off the own hosts, yields null. Holen then falls back
         // to the address from the signed notice.
         var (status, antwort, fehler) = await Lizenz.AnfrageIntern("/wp-json/lanvedor/v1/plugin-update",
-            new { produkt = p.Value.Item1, token = p.Value.Item2, rechner = p.Value.Item3 });
+            new { produkt = p.Value.produkt, token = p.Value.token, rechner = p.Value.rechner });
         if (fehler != null || status != 200 || antwort == null) { return null; }
-        return Uri.TryCreate((string)antwort["paket"]! ?? "", UriKind.Absolute, out var neu)
+        return Uri.TryCreate((string?)antwort["paket"] ?? "", UriKind.Absolute, out var neu)
             && EigeneAdresse(neu) ? neu.ToString() : null;
     }
 

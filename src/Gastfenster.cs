@@ -65,7 +65,7 @@ internal sealed class Gastfenster : WebFenster
         };
         s.Ton.MikroGeraet = (int?)daten.Werte["mikrofon"] ?? -1;
         s.Ton.LautsprecherGeraet = (int?)daten.Werte["lautsprecher"] ?? -1;
-        s.Ton.Pegel += pg => Senden("pegel", Math.Round((double)pg, 2));
+        s.Ton.Pegel += pg => Senden("pegel", Math.Round(pg, 2));
         s.HelferTon += an =>
         {
             Senden("helferTon", an);

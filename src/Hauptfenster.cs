@@ -94,7 +94,7 @@ internal sealed class Hauptfenster : Form
         // A missing attempt counter counts as 0.
         lanvedorId = Daten.LanvedorId(((int?)daten.Werte["idVersuch"]).GetValueOrDefault());
         freigabe = new Freigabe(lanvedorId, SitzungspasswortLesen(),
-            (n, a) => FragenAsync(n, a), (a, t) => Melden(a, t));
+            FragenAsync, Melden);
         freigabe.Aktiv = daten.Schalter("erlauben");
         fern = new Fernzugang(daten.Text("vermittlung", "relay.vendor.example:47820"), lanvedorId, daten.Geraetegeheimnis(), freigabe.UeberServer) { Aktiv = freigabe.Aktiv };
         fern.Geaendert += FernGeaendert;
@@ -388,7 +388,7 @@ internal sealed class Hauptfenster : Form
         string art = (string?)m["m"] ?? "";
         var p = m["p"] as JsonObject ?? new JsonObject();
         int? antwortFuer = (int?)m["r"];
-        dynamic? antwort = null;
+        object? antwort = null;
         try
         {
             switch (art)

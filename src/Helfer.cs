@@ -116,7 +116,7 @@ internal static class Helfer
         }
 
         var anmeldung = new { name = anzeigename, rechner = Environment.MachineName, benutzer = Environment.UserName, id = eigeneId,
-            design = DesignQuelle(), nachweis = Convert.ToBase64String(Netz.Nachweis(passwort, zufall, schluesselG, schluesselH)!) };
+            design = DesignQuelle(), nachweis = Convert.ToBase64String(Netz.Nachweis(passwort, zufall, schluesselG, schluesselH)) };
         await v.Senden(Art.Anmeldung, JsonSerializer.SerializeToUtf8Bytes(anmeldung));
         var ant = await v.Lesen(new CancellationTokenSource(TimeSpan.FromSeconds(75)).Token);
         if (ant is not { Art: Art.Antwort })

@@ -3,7 +3,6 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
-using BriveTia;
 
 namespace BriveTia;
 
@@ -40,7 +39,7 @@ internal static class Netz
                 if (nic.OperationalStatus != OperationalStatus.Up) continue;
                 foreach (var ua in nic.GetIPProperties().UnicastAddresses)
                 {
-                    if (ua.Address.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork || ua.IPv4Mask == null) continue;
+                    if (ua.Address.AddressFamily != AddressFamily.InterNetwork || ua.IPv4Mask == null) continue;
                     var adr = ua.Address.GetAddressBytes();
                     var maske = ua.IPv4Mask.GetAddressBytes();
                     var bc = adr.Zip(maske, (a, m) => (byte)(a | ~m)).ToArray();

@@ -466,7 +466,7 @@ sealed class Sitzungsfenster : WebFenster
                     monitore = info.Monitore,
                     gegenVersion = info.Version,
                     einst,
-                    vollbild = vollbild,
+                    vollbild,
                     selbst = Selbst
                 };
             case "zu":
@@ -539,10 +539,9 @@ sealed class Sitzungsfenster : WebFenster
                 await v.Senden(Art.OrdnerAnfrage, (string?)p["pfad"] ?? "");
                 // After 15 s an error object with an empty entry list is returned instead.
                 var antwort = await Task.WhenAny(ordnerWarten.Task, Task.Delay(15000));
-                JsonNode? el = antwort == ordnerWarten.Task
+                return antwort == ordnerWarten.Task
                     ? ordnerWarten.Task.Result
                     : new JsonObject { ["pfad"] = (string?)p["pfad"] ?? "", ["fehler"] = "Keine Antwort", ["eintraege"] = new JsonArray() };
-                return el;
             case "holen":
                 await v.Senden(Art.DateiHolen, (string?)p["pfad"] ?? "");
                 break;
@@ -574,9 +573,9 @@ sealed class Sitzungsfenster : WebFenster
             case "tonSetzen":
                 ton.MikroGeraet = (int?)p["mikro"] ?? -1; ton.LautsprecherGeraet = (int?)p["lautsprecher"] ?? -1;
                 ton.Lautstaerke = ((int?)p["lautstaerke"] ?? 100) / 100f;
-                daten.Setzen("mikrofon", (JsonNode)ton.MikroGeraet);
-                daten.Setzen("lautsprecher", (JsonNode)ton.LautsprecherGeraet);
-                daten.Setzen("lautstaerke", (JsonNode)((int?)p["lautstaerke"] ?? 100));
+                daten.Setzen("mikrofon", ton.MikroGeraet);
+                daten.Setzen("lautsprecher", ton.LautsprecherGeraet);
+                daten.Setzen("lautstaerke", (int?)p["lautstaerke"] ?? 100);
                 ton.AusgabeNeu();
                 string? tonFehler = null;
                 // A running microphone is restarted so a new device takes effect at once.

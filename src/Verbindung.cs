@@ -33,9 +33,9 @@ internal sealed class Schluesseltausch : IDisposable
         // The two info strings yield one independent key per direction. One side sends with g and
         // the other receives with it.
         var g = HKDF.DeriveKey(HashAlgorithmName.SHA256, geheim, 32, salz,
-            System.Text.Encoding.ASCII.GetBytes("brivetia gegenstelle->helfer"));
+            Encoding.ASCII.GetBytes("brivetia gegenstelle->helfer"));
         var h = HKDF.DeriveKey(HashAlgorithmName.SHA256, geheim, 32, salz,
-            System.Text.Encoding.ASCII.GetBytes("brivetia helfer->gegenstelle"));
+            Encoding.ASCII.GetBytes("brivetia helfer->gegenstelle"));
         CryptographicOperations.ZeroMemory(geheim);
         return (g, h);
     }
@@ -49,7 +49,7 @@ internal sealed class Schluesseltausch : IDisposable
 internal sealed class Verbindung : IDisposable
 {
     private readonly Stream strom;
-    private readonly System.IDisposable? besitzer;
+    private readonly IDisposable? besitzer;
     private AesGcm? aus;
     private AesGcm? ein;
     private ulong zaehlerAus;

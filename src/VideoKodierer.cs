@@ -83,7 +83,7 @@ internal sealed class VideoKodierer : IDisposable
     try { api = (ICodecAPI)Marshal.GetObjectForIUnknown(z); } catch { api = null; }
 
     Setzen(ApiNiedrigeVerzoegerung, true);      // keine Lookahead-Bilder
-    Setzen(ApiRatenModus, (uint)0);             // CBR — die Leitung ist fix
+    Setzen(ApiRatenModus, 0u);                  // CBR — die Leitung ist fix
     Setzen(ApiBitrate, (uint)bitrate);
     // At 30 fps this is 600 frames.
     Setzen(ApiGop, (uint)(Fps * 20));           // Schlüsselbild alle 20 s
@@ -102,9 +102,9 @@ internal sealed class VideoKodierer : IDisposable
       t.Set(MediaTypeAttributeKeys.FrameSize, groesse);
       t.Set(MediaTypeAttributeKeys.FrameRate, bildrate);
       t.Set(MediaTypeAttributeKeys.PixelAspectRatio, seitenverhaeltnis);
-      t.Set(MediaTypeAttributeKeys.InterlaceMode, (uint)2);   // MFVideoInterlace_Progressive
+      t.Set(MediaTypeAttributeKeys.InterlaceMode, 2u);   // MFVideoInterlace_Progressive
       t.Set(MediaTypeAttributeKeys.Mpeg2Profile, 66u);        // Baseline
-      t.Set(YuvMatrix, (uint)1);  // BT.709
+      t.Set(YuvMatrix, 1u);  // BT.709
       mft.SetOutputType(0, t, 0);
     }
     // Eingabetyp: NV12 (aus InNv12)
@@ -115,8 +115,8 @@ internal sealed class VideoKodierer : IDisposable
       t.Set(MediaTypeAttributeKeys.FrameSize, groesse);
       t.Set(MediaTypeAttributeKeys.FrameRate, bildrate);
       t.Set(MediaTypeAttributeKeys.PixelAspectRatio, seitenverhaeltnis);
-      t.Set(MediaTypeAttributeKeys.InterlaceMode, (uint)2);
-      t.Set(YuvMatrix, (uint)1);
+      t.Set(MediaTypeAttributeKeys.InterlaceMode, 2u);
+      t.Set(YuvMatrix, 1u);
       mft.SetInputType(0, t, 0);
     }
     try
